@@ -1,0 +1,18 @@
+-- 示例数据: 公司 C01, 仓库 S01, 管理员 U01, 人员 P01/P02, 货品与条码, 胶框与储位
+INSERT INTO Wms_UseStock(CompanyID, StockID, ManagerUserID) VALUES ('C01', 'S01', 'U01')
+INSERT INTO Bas_Personnel(CompanyID, PersonnelID, PersonnelName) VALUES ('C01', 'P01', N'张三')
+INSERT INTO Bas_Personnel(CompanyID, PersonnelID, PersonnelName) VALUES ('C01', 'P02', N'李四')
+INSERT INTO SD_Mat_Material(MaterialID, MaterialCode, MaterialShortName, IsMultiSize) VALUES ('M1', 'TS-001', N'T恤', 1)
+INSERT INTO SD_Mat_Material(MaterialID, MaterialCode, MaterialShortName, IsMultiSize) VALUES ('M2', 'CP-002', N'长裤', 0)
+INSERT INTO SD_Mat_Size(SizeID, SizeName) VALUES ('Z1', 'M')
+INSERT INTO SD_Mat_Size(SizeID, SizeName) VALUES ('Z2', 'L')
+INSERT INTO SD_Mat_MaterialSize(MaterialID, SizeID, Barcode) VALUES ('M1', 'Z1', '690001')
+INSERT INTO SD_Mat_MaterialSize(MaterialID, SizeID, Barcode) VALUES ('M1', 'Z2', '690002')
+INSERT INTO SD_Mat_MaterialSize(MaterialID, SizeID, Barcode) VALUES ('M2', 'Z1', '690003')
+-- 胶框(ExtentCode 4)、QC/OC 储位、播种位 B01/B02
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-T001', 'T001', '4', '', 1)
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-T002', 'T002', '4', '', 1)
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-QC', 'QC', '1', '', 1)
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-OC', 'OC', '1', '', 1)
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-B01', 'B01', '2', '', 1)
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-B02', 'B02', '2', '', 1)
