@@ -138,12 +138,12 @@ SELECT MaxCode FROM Sys_MaxCode WHERE CompanyID = @CompanyID AND TableName = @Ta
         }
 
         /// <summary>
-        /// 新单号: 前缀 + 日期 + 当日流水号
+        /// 新单号: 前缀 + 日期 + 当日流水号(按表、列、前缀计数, 与单据类型无关, 号码不重复)
         /// </summary>
         public static string GetNewBillNo(string table, string column, string prefix, string BillTypeID, int length)
         {
             string day = DateTime.Now.ToString("yyyyMMdd");
-            return prefix + day + GetMaxCodeByCompany(BillTypeID, table + "." + column + "." + prefix + day, 1, length);
+            return prefix + day + GetMaxCodeByCompany("", table + "." + column + "." + prefix + day, 1, length);
         }
     }
 }
