@@ -1178,6 +1178,7 @@ FROM   #BarcodeQty a
                             tran.Rollback();
                             return md;
                         }
+                        tran.Commit();
 
                     }
                     catch (Exception)
