@@ -30,10 +30,12 @@ namespace ZenvivelWMS
             DataTable dtResult = ResultTable();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                string filter = string.Format("SourceBillNo = '{0}' AND SourceBillTypeID = '{1}'", ZenvivelBase.SF(dr["SourceBillNo"].ToString()), ZenvivelBase.SF(dr["SourceBillTypeID"].ToString()));
-                var boxCodes = ds.Tables[2].Select(filter.Replace("SourceBillTypeID", "SourceBillType")).Select(r => r["BoxCode"].ToString());
+                string SourceBillNo = ZenvivelBase.SF(dr["SourceBillNo"].ToString());
+                string SourceBillTypeID = ZenvivelBase.SF(dr["SourceBillTypeID"].ToString());
+                DataRow[] lines = ds.Tables[1].Select(string.Format("SourceBillNo = '{0}' AND SourceBillTypeID = '{1}'", SourceBillNo, SourceBillTypeID));
+                var boxCodes = ds.Tables[2].Select(string.Format("SourceBillNo = '{0}' AND SourceBillType = '{1}'", SourceBillNo, SourceBillTypeID)).Select(r => r["BoxCode"].ToString());
                 BaseModel m = WMS_BuildInvOutBill.BuildInvOutBill(connString, dr["CompanyID"].ToString(), dr["BillNo"].ToString(), dr["SourceBillNo"].ToString(),
-                    dr["SourceBillTypeID"].ToString(), dr["OutOperator"].ToString(), ds.Tables[1].Select(filter), boxCodes);
+                    dr["SourceBillTypeID"].ToString(), dr["OutOperator"].ToString(), lines, boxCodes);
                 AddResult(dtResult, dr["CompanyID"].ToString(), "", dr["SourceBillNo"].ToString(), dr["SourceBillTypeID"].ToString(), m);
             }
             return ToDataSet(dtResult);
