@@ -1,0 +1,13 @@
+-- 示例场景: 入库来源单 IN001; 已拣波次 W1(来源单 SO1、SO2 在播种位 B01, 往来单位 K1, 货在 OC 待播种)
+INSERT INTO Wms_InBillMaster(CompanyID, BillNo, BillTypeID, StockID, VendCustID, ProjectType) VALUES ('C01', 'IN001', 'IN', 'S01', 'V01', '0')
+INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', 'IN001', 1, 'M1', 'Z1', 3)
+INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', 'IN001', 2, 'M2', 'Z1', 2)
+INSERT INTO Wms_PickTaskMaster(CompanyID, BillNo, StockID, ProjectType, PickType, SowingType, CheckType, Operator, ModifyDTM) VALUES ('C01', 'W1', 'S01', '2', '1', '1', '0', 'U01', GETDATE())
+INSERT INTO Wms_PickTaskPickDetail(CompanyID, BillNo, Sequence, SourceBillNo, SourceBillTypeID, VendCustID, StorerID, SowingStorerID, MaterialID, SizeID, Qty, PickQty)
+VALUES ('C01', 'W1', 1, 'SO1', 'XS', 'K1', 'ST-QC', 'ST-B01', 'M1', 'Z1', 2, 2), ('C01', 'W1', 2, 'SO2', 'XS', 'K1', 'ST-QC', 'ST-B01', 'M2', 'Z1', 1, 1)
+INSERT INTO Wms_PickTaskOutDetail(CompanyID, BillNo, Sequence, SourceBillNo, SourceBillTypeID, VendCustID, SowingStorerID, MaterialID, SizeID, Qty)
+VALUES ('C01', 'W1', 1, 'SO1', 'XS', 'K1', 'ST-B01', 'M1', 'Z1', 2), ('C01', 'W1', 2, 'SO2', 'XS', 'K1', 'ST-B01', 'M2', 'Z1', 1)
+INSERT INTO Wms_PickTaskPerson(CompanyID, BillNo, Sequence, TaskType, SourceBillNo, SourceBillTypeID, PersonnelID, TaskStatus)
+VALUES ('C01', 'W1', 1, '2', 'SO1', 'XS', 'P01', '1'), ('C01', 'W1', 2, '2', 'SO2', 'XS', 'P01', '1'), ('C01', 'W1', 3, '3', '', '', 'P01', '1'),
+       ('C01', 'W1', 4, '5', 'SO1', 'XS', 'P02', '1'), ('C01', 'W1', 5, '5', 'SO2', 'XS', 'P02', '1')
+INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty) VALUES ('C01', 'S01', 'ST-OC', 'M1', 'Z1', 2), ('C01', 'S01', 'ST-OC', 'M2', 'Z1', 1)
