@@ -79,6 +79,24 @@ INSERT INTO Sys_State(StateFixFlag, StateId, CNStateName) VALUES ('WMS_OutStatus
 INSERT INTO Sys_State(StateFixFlag, StateId, CNStateName) VALUES ('WMS_OutStatus', '1', N'已交接')
 INSERT INTO Sys_State(StateFixFlag, StateId, CNStateName) VALUES ('WMS_OutStatus', '2', N'已出库')
 GO
+-- 储位库存增减(收货、播种、装箱、出库共用): 按调用方的 #Move(StorerID, MaterialID, SizeID, Qty) 加到储位库存, 没有的库存行新增
+CREATE PROCEDURE spWMS_MoveStorerQty
+  @CompanyID varchar(50), @StockID varchar(50)
+AS
+BEGIN
+  SET NOCOUNT ON
+  UPDATE Wms_Inv_MaterialStorer
+  SET    StorerQty = StorerQty + ISNULL((SELECT SUM(v.Qty) FROM #Move v WHERE v.StorerID = Wms_Inv_MaterialStorer.StorerID
+                                           AND v.MaterialID = Wms_Inv_MaterialStorer.MaterialID AND v.SizeID = Wms_Inv_MaterialStorer.SizeID), 0)
+  WHERE  CompanyID = @CompanyID AND StockID = @StockID AND StorerID IN (SELECT StorerID FROM #Move)
+  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
+  SELECT @CompanyID, @StockID, v.StorerID, v.MaterialID, v.SizeID, SUM(v.Qty)
+  FROM   #Move v
+  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer i WHERE i.CompanyID = @CompanyID AND i.StockID = @StockID
+                       AND i.StorerID = v.StorerID AND i.MaterialID = v.MaterialID AND i.SizeID = v.SizeID)
+  GROUP BY v.StorerID, v.MaterialID, v.SizeID
+END
+GO
 -- ==== 收货 ====
 -- 按来源单产生收货波次: 波次主表(项目类型取自来源单)、收货明细(按 SKU 汇总)、收货任务; 返回 WaveBillNo 或错误信息
 CREATE PROCEDURE spWMS_CreateWaveBillIn
@@ -107,39 +125,59 @@ BEGIN
   SELECT @WaveBillNo WaveBillNo
 END
 GO
+-- 收货(三种收货共用): 建 #MaterialTable, EXEC(@Sql), 收货数量记到收货明细(@BySourceBill 1 时按来源单), 记录箱子, 货品进储位;
+-- @WaveBoxCode 为空时每个胶框一箱、货品进胶框储位, 否则一个波次一箱(箱号 @WaveBoxCode, 明细累加)、货品进 QC 储位
+CREATE PROCEDURE spWMS_ReceiveBox
+  @Sql nvarchar(max), @BySourceBill bit, @WaveBoxCode varchar(50) = NULL
+AS
+BEGIN
+  SET NOCOUNT ON
+  DECLARE @CompanyID varchar(50)
+  DECLARE @StockID varchar(50)
+  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
+    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), PageQty decimal(18,2), Materialtype varchar(10),
+    VendCustID varchar(50), SourceBillNo varchar(50), SourceBillTypeID varchar(50), ReceiptType varchar(10), StockID varchar(50), PersonnelID varchar(50),
+    Operator varchar(50), BoxCode varchar(50), IsSysBoxCode varchar(10), InRule varchar(10))
+  EXEC(@Sql)
+  IF @WaveBoxCode IS NOT NULL
+    UPDATE #MaterialTable SET BoxCode = @WaveBoxCode
+  SELECT CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID, MIN(BarCode) BarCode, SUM(Qty) Qty
+  INTO   #Rec FROM #MaterialTable
+  GROUP BY CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID
+  UPDATE a SET a.ReceiptQty = a.ReceiptQty + b.Qty
+  FROM   Wms_PickTaskReceiptDetail a
+         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BillNo = b.BillNo AND (@BySourceBill = 0 OR a.SourceBillNo = b.SourceBillNo)
+                           AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
+  INSERT INTO Wms_MaterialBoxMaster(CompanyID, BoxID, BoxCode, StockID, PersonnelID, Operator, ModifyDTM)
+  SELECT DISTINCT CompanyID, CONCAT(BillNo, '-', BoxCode), BoxCode, StockID, PersonnelID, Operator, GETDATE() FROM #MaterialTable t
+  WHERE  @WaveBoxCode IS NULL OR NOT EXISTS (SELECT 1 FROM Wms_MaterialBoxMaster a WHERE a.CompanyID = t.CompanyID AND a.BoxID = CONCAT(t.BillNo, '-', t.BoxCode))
+  UPDATE a SET a.Qty = a.Qty + b.Qty
+  FROM   Wms_MaterialBoxDetail a
+         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', b.BoxCode) AND a.SourceBillNo = b.SourceBillNo
+                           AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
+  INSERT INTO Wms_MaterialBoxDetail(CompanyID, BoxID, Sequence, BoxType, WaveBillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty)
+  SELECT CompanyID, CONCAT(BillNo, '-', BoxCode),
+         ISNULL((SELECT MAX(a.Sequence) FROM Wms_MaterialBoxDetail a WHERE a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', b.BoxCode)), 0)
+           + ROW_NUMBER() OVER (ORDER BY MaterialID, SizeID),
+         '1', BillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty
+  FROM   #Rec b
+  WHERE  NOT EXISTS (SELECT 1 FROM Wms_MaterialBoxDetail a WHERE a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', b.BoxCode)
+                     AND a.SourceBillNo = b.SourceBillNo AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID)
+  SELECT s.StorerID, b.MaterialID, b.SizeID, b.Qty
+  INTO   #Move
+  FROM   #Rec b INNER JOIN Wms_Bas_Storer s ON s.CompanyID = b.CompanyID AND s.StockID = b.StockID
+           AND ((@WaveBoxCode IS NULL AND s.StorerCode = b.BoxCode AND s.ExtentCode = '4') OR (@WaveBoxCode IS NOT NULL AND s.StorerCode = 'QC'))
+  SELECT TOP 1 @CompanyID = CompanyID, @StockID = StockID FROM #Rec
+  EXEC spWMS_MoveStorerQty @CompanyID = @CompanyID, @StockID = @StockID
+END
+GO
 -- 按波次收货(InRule 非 5/6): 收货数量记到波次的 SKU 明细, 记录箱子, 货品进胶框储位
 CREATE PROCEDURE spWMS_UpdateReceiptDetail
   @Sql nvarchar(max), @RetVal int OUTPUT
 AS
 BEGIN
   SET NOCOUNT ON
-  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
-    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), PageQty decimal(18,2), Materialtype varchar(10),
-    VendCustID varchar(50), SourceBillNo varchar(50), SourceBillTypeID varchar(50), ReceiptType varchar(10), StockID varchar(50), PersonnelID varchar(50),
-    Operator varchar(50), BoxCode varchar(50), IsSysBoxCode varchar(10), InRule varchar(10))
-  EXEC(@Sql)
-  SELECT CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID, MIN(BarCode) BarCode, SUM(Qty) Qty
-  INTO   #Rec FROM #MaterialTable
-  GROUP BY CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID
-  UPDATE a SET a.ReceiptQty = a.ReceiptQty + b.Qty
-  FROM   Wms_PickTaskReceiptDetail a
-         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BillNo = b.BillNo AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_MaterialBoxMaster(CompanyID, BoxID, BoxCode, StockID, PersonnelID, Operator, ModifyDTM)
-  SELECT DISTINCT CompanyID, CONCAT(BillNo, '-', BoxCode), BoxCode, StockID, PersonnelID, Operator, GETDATE() FROM #MaterialTable
-  INSERT INTO Wms_MaterialBoxDetail(CompanyID, BoxID, Sequence, BoxType, WaveBillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty)
-  SELECT CompanyID, CONCAT(BillNo, '-', BoxCode), ROW_NUMBER() OVER (ORDER BY MaterialID, SizeID), '1', BillNo, SourceBillNo, SourceBillTypeID, VendCustID,
-         MaterialID, SizeID, BarCode, Qty
-  FROM   #Rec
-  SELECT b.CompanyID, b.StockID, s.StorerID, b.MaterialID, b.SizeID, b.Qty
-  INTO   #RecStorer
-  FROM   #Rec b INNER JOIN Wms_Bas_Storer s ON s.CompanyID = b.CompanyID AND s.StockID = b.StockID AND s.StorerCode = b.BoxCode AND s.ExtentCode = '4'
-  UPDATE a SET a.StorerQty = a.StorerQty + b.Qty
-  FROM   Wms_Inv_MaterialStorer a
-         INNER JOIN #RecStorer b ON a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
-  SELECT CompanyID, StockID, StorerID, MaterialID, SizeID, Qty FROM #RecStorer b
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer a WHERE a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID
-                     AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID)
+  EXEC spWMS_ReceiveBox @Sql = @Sql, @BySourceBill = 0
   SET @RetVal = 0
 END
 GO
@@ -149,34 +187,7 @@ CREATE PROCEDURE spWMS_UpdateReceiptDetail2
 AS
 BEGIN
   SET NOCOUNT ON
-  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
-    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), PageQty decimal(18,2), Materialtype varchar(10),
-    VendCustID varchar(50), SourceBillNo varchar(50), SourceBillTypeID varchar(50), ReceiptType varchar(10), StockID varchar(50), PersonnelID varchar(50),
-    Operator varchar(50), BoxCode varchar(50), IsSysBoxCode varchar(10), InRule varchar(10))
-  EXEC(@Sql)
-  SELECT CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID, MIN(BarCode) BarCode, SUM(Qty) Qty
-  INTO   #Rec FROM #MaterialTable
-  GROUP BY CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, BoxCode, MaterialID, SizeID
-  UPDATE a SET a.ReceiptQty = a.ReceiptQty + b.Qty
-  FROM   Wms_PickTaskReceiptDetail a
-         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BillNo = b.BillNo AND a.SourceBillNo = b.SourceBillNo
-                           AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_MaterialBoxMaster(CompanyID, BoxID, BoxCode, StockID, PersonnelID, Operator, ModifyDTM)
-  SELECT DISTINCT CompanyID, CONCAT(BillNo, '-', BoxCode), BoxCode, StockID, PersonnelID, Operator, GETDATE() FROM #MaterialTable
-  INSERT INTO Wms_MaterialBoxDetail(CompanyID, BoxID, Sequence, BoxType, WaveBillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty)
-  SELECT CompanyID, CONCAT(BillNo, '-', BoxCode), ROW_NUMBER() OVER (ORDER BY MaterialID, SizeID), '1', BillNo, SourceBillNo, SourceBillTypeID, VendCustID,
-         MaterialID, SizeID, BarCode, Qty
-  FROM   #Rec
-  SELECT b.CompanyID, b.StockID, s.StorerID, b.MaterialID, b.SizeID, b.Qty
-  INTO   #RecStorer
-  FROM   #Rec b INNER JOIN Wms_Bas_Storer s ON s.CompanyID = b.CompanyID AND s.StockID = b.StockID AND s.StorerCode = b.BoxCode AND s.ExtentCode = '4'
-  UPDATE a SET a.StorerQty = a.StorerQty + b.Qty
-  FROM   Wms_Inv_MaterialStorer a
-         INNER JOIN #RecStorer b ON a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
-  SELECT CompanyID, StockID, StorerID, MaterialID, SizeID, Qty FROM #RecStorer b
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer a WHERE a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID
-                     AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID)
+  EXEC spWMS_ReceiveBox @Sql = @Sql, @BySourceBill = 1
   SET @RetVal = 0
 END
 GO
@@ -186,43 +197,7 @@ CREATE PROCEDURE spWMS_UpdateReceiptDetail3
 AS
 BEGIN
   SET NOCOUNT ON
-  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
-    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), PageQty decimal(18,2), Materialtype varchar(10),
-    VendCustID varchar(50), SourceBillNo varchar(50), SourceBillTypeID varchar(50), ReceiptType varchar(10), StockID varchar(50), PersonnelID varchar(50),
-    Operator varchar(50), BoxCode varchar(50), IsSysBoxCode varchar(10), InRule varchar(10))
-  EXEC(@Sql)
-  SELECT CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, MaterialID, SizeID, MIN(BarCode) BarCode, SUM(Qty) Qty
-  INTO   #Rec FROM #MaterialTable
-  GROUP BY CompanyID, BillNo, SourceBillNo, SourceBillTypeID, VendCustID, StockID, MaterialID, SizeID
-  UPDATE a SET a.ReceiptQty = a.ReceiptQty + b.Qty
-  FROM   Wms_PickTaskReceiptDetail a
-         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BillNo = b.BillNo AND a.SourceBillNo = b.SourceBillNo
-                           AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_MaterialBoxMaster(CompanyID, BoxID, BoxCode, StockID, PersonnelID, Operator, ModifyDTM)
-  SELECT DISTINCT CompanyID, CONCAT(BillNo, '-', @BoxCode), @BoxCode, StockID, PersonnelID, Operator, GETDATE() FROM #MaterialTable t
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_MaterialBoxMaster a WHERE a.CompanyID = t.CompanyID AND a.BoxID = CONCAT(t.BillNo, '-', @BoxCode))
-  UPDATE a SET a.Qty = a.Qty + b.Qty
-  FROM   Wms_MaterialBoxDetail a
-         INNER JOIN #Rec b ON a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', @BoxCode) AND a.SourceBillNo = b.SourceBillNo
-                           AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_MaterialBoxDetail(CompanyID, BoxID, Sequence, BoxType, WaveBillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty)
-  SELECT CompanyID, CONCAT(BillNo, '-', @BoxCode),
-         ISNULL((SELECT MAX(a.Sequence) FROM Wms_MaterialBoxDetail a WHERE a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', @BoxCode)), 0)
-           + ROW_NUMBER() OVER (ORDER BY MaterialID, SizeID),
-         '1', BillNo, SourceBillNo, SourceBillTypeID, VendCustID, MaterialID, SizeID, BarCode, Qty
-  FROM   #Rec b
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_MaterialBoxDetail a WHERE a.CompanyID = b.CompanyID AND a.BoxID = CONCAT(b.BillNo, '-', @BoxCode)
-                     AND a.SourceBillNo = b.SourceBillNo AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID)
-  SELECT b.CompanyID, b.StockID, s.StorerID, b.MaterialID, b.SizeID, b.Qty
-  INTO   #RecStorer
-  FROM   #Rec b INNER JOIN Wms_Bas_Storer s ON s.CompanyID = b.CompanyID AND s.StockID = b.StockID AND s.StorerCode = 'QC'
-  UPDATE a SET a.StorerQty = a.StorerQty + b.Qty
-  FROM   Wms_Inv_MaterialStorer a
-         INNER JOIN #RecStorer b ON a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
-  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
-  SELECT CompanyID, StockID, StorerID, MaterialID, SizeID, Qty FROM #RecStorer b
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer a WHERE a.CompanyID = b.CompanyID AND a.StockID = b.StockID AND a.StorerID = b.StorerID
-                     AND a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID)
+  EXEC spWMS_ReceiveBox @Sql = @Sql, @BySourceBill = 1, @WaveBoxCode = @BoxCode
   SET @RetVal = 0
 END
 GO
@@ -296,17 +271,7 @@ BEGIN
 
   SELECT OldStorerID StorerID, MaterialID, SizeID, 0 - Qty Qty INTO #Move FROM #SowQty
   INSERT INTO #Move(StorerID, MaterialID, SizeID, Qty) SELECT SowingStorerID, MaterialID, SizeID, Qty FROM #SowQty
-
-  UPDATE Wms_Inv_MaterialStorer
-  SET    StorerQty = StorerQty + ISNULL((SELECT SUM(v.Qty) FROM #Move v WHERE v.StorerID = Wms_Inv_MaterialStorer.StorerID
-                                           AND v.MaterialID = Wms_Inv_MaterialStorer.MaterialID AND v.SizeID = Wms_Inv_MaterialStorer.SizeID), 0)
-  WHERE  CompanyID = @CompanyID AND StockID = @StockID AND StorerID IN (SELECT StorerID FROM #Move)
-  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
-  SELECT @CompanyID, @StockID, v.StorerID, v.MaterialID, v.SizeID, SUM(v.Qty)
-  FROM   #Move v
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer i WHERE i.CompanyID = @CompanyID AND i.StockID = @StockID
-                       AND i.StorerID = v.StorerID AND i.MaterialID = v.MaterialID AND i.SizeID = v.SizeID)
-  GROUP BY v.StorerID, v.MaterialID, v.SizeID
+  EXEC spWMS_MoveStorerQty @CompanyID = @CompanyID, @StockID = @StockID
 END
 GO
 -- 可装箱明细: 把 #BarcodeQty 的数量按来源单分配到播种位上已拣未装箱的数量; 超出时一行 ErrorMsg
@@ -351,10 +316,11 @@ BEGIN
   WHERE  x.Qty > x.PrevQty
 END
 GO
--- 装箱(两种复核共用): 箱 BoxID = 波次-箱号, BoxType '3' 明细, 装箱数量记在 Wms_PickTaskOutDetail.BoxQty, 库存从播种位移到箱;
--- 读调用方的 #MaterialTable; 失败时 DifQty 或 StorerQty 结果集, @RetVal -1
+-- 装箱(两种复核共用): 建 #MaterialTable, EXEC(@Sql); 一箱只能有一个来源单(@ByCust 1 时一个往来单位), 否则返回 @MixMsg;
+-- 箱 BoxID = 波次-箱号, BoxType '3' 明细, 装箱数量记在 Wms_PickTaskOutDetail.BoxQty, 库存从播种位移到箱; 失败时 DifQty 或 StorerQty 结果集, @RetVal -1
 CREATE PROCEDURE spWMS_PackSowingBox
-  @RetVal int OUTPUT, @CompanyID varchar(50), @StockID varchar(50), @PersonnelID varchar(50), @Operator varchar(50), @BoxCode varchar(50)
+  @RetVal int OUTPUT, @Sql nvarchar(max), @CompanyID varchar(50), @StockID varchar(50), @PersonnelID varchar(50), @Operator varchar(50),
+  @BoxCode varchar(50), @ByCust bit, @MixMsg nvarchar(100)
 AS
 BEGIN
   SET NOCOUNT ON
@@ -362,6 +328,17 @@ BEGIN
   DECLARE @BoxID varchar(100)
   DECLARE @BoxStorerID varchar(50)
   DECLARE @Seq int
+  SET @RetVal = 0
+  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
+    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), VendCustID varchar(50), SourceBillNo varchar(50),
+    SourceBillTypeID varchar(50), VendCustAddress nvarchar(200), SowingStorerID varchar(50), BoxSize varchar(50), BoxWeight varchar(50))
+  EXEC(@Sql)
+  IF (SELECT COUNT(DISTINCT CASE WHEN @ByCust = 1 THEN VendCustID ELSE SourceBillNo END) FROM #MaterialTable) > 1
+  BEGIN
+    SELECT @MixMsg ErrorMsg
+    SET @RetVal = -1
+    RETURN
+  END
   SELECT TOP 1 @WaveBillNo = BillNo FROM #MaterialTable
   SET @BoxID = CONCAT(@WaveBillNo, '-', @BoxCode)
 
@@ -424,17 +401,7 @@ BEGIN
 
   SELECT SowingStorerID StorerID, MaterialID, SizeID, 0 - Qty Qty INTO #Move FROM #BoxStorer
   INSERT INTO #Move(StorerID, MaterialID, SizeID, Qty) SELECT @BoxStorerID, MaterialID, SizeID, Qty FROM #BoxStorer
-
-  UPDATE Wms_Inv_MaterialStorer
-  SET    StorerQty = StorerQty + ISNULL((SELECT SUM(v.Qty) FROM #Move v WHERE v.StorerID = Wms_Inv_MaterialStorer.StorerID
-                                           AND v.MaterialID = Wms_Inv_MaterialStorer.MaterialID AND v.SizeID = Wms_Inv_MaterialStorer.SizeID), 0)
-  WHERE  CompanyID = @CompanyID AND StockID = @StockID AND StorerID IN (SELECT StorerID FROM #Move)
-  INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty)
-  SELECT @CompanyID, @StockID, v.StorerID, v.MaterialID, v.SizeID, SUM(v.Qty)
-  FROM   #Move v
-  WHERE  NOT EXISTS (SELECT 1 FROM Wms_Inv_MaterialStorer i WHERE i.CompanyID = @CompanyID AND i.StockID = @StockID
-                       AND i.StorerID = v.StorerID AND i.MaterialID = v.MaterialID AND i.SizeID = v.SizeID)
-  GROUP BY v.StorerID, v.MaterialID, v.SizeID
+  EXEC spWMS_MoveStorerQty @CompanyID = @CompanyID, @StockID = @StockID
 END
 GO
 -- 按来源单复核装箱: 一箱只装一个来源单
@@ -444,19 +411,8 @@ CREATE PROCEDURE spWMS_SowingOutBoxDetail
 AS
 BEGIN
   SET NOCOUNT ON
-  SET @RetVal = 0
-  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
-    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), VendCustID varchar(50), SourceBillNo varchar(50),
-    SourceBillTypeID varchar(50), VendCustAddress nvarchar(200), SowingStorerID varchar(50), BoxSize varchar(50), BoxWeight varchar(50))
-  EXEC(@Sql)
-  IF (SELECT COUNT(DISTINCT SourceBillNo) FROM #MaterialTable) > 1
-  BEGIN
-    SELECT N'按来源单复核,一箱只能装一个来源单的货品!' ErrorMsg
-    SET @RetVal = -1
-    RETURN
-  END
-  EXEC spWMS_PackSowingBox @RetVal = @RetVal OUTPUT, @CompanyID = @CompanyID, @StockID = @StockID, @PersonnelID = @PersonnelID,
-    @Operator = @Operator, @BoxCode = @BoxCode
+  EXEC spWMS_PackSowingBox @RetVal = @RetVal OUTPUT, @Sql = @Sql, @CompanyID = @CompanyID, @StockID = @StockID, @PersonnelID = @PersonnelID,
+    @Operator = @Operator, @BoxCode = @BoxCode, @ByCust = 0, @MixMsg = N'按来源单复核,一箱只能装一个来源单的货品!'
 END
 GO
 -- 按往来单位复核装箱: 一箱只装一个往来单位(可以有多个来源单)
@@ -466,19 +422,8 @@ CREATE PROCEDURE spWMS_SowingOutBoxDetail_Cust
 AS
 BEGIN
   SET NOCOUNT ON
-  SET @RetVal = 0
-  CREATE TABLE #MaterialTable(CompanyID varchar(50), BillNo varchar(50), MaterialID varchar(50), MaterialCode varchar(50), MaterialShortName nvarchar(100),
-    SizeID varchar(50), BarCode varchar(99), SizeName nvarchar(50), UnitID varchar(50), Qty decimal(18,2), VendCustID varchar(50), SourceBillNo varchar(50),
-    SourceBillTypeID varchar(50), VendCustAddress nvarchar(200), SowingStorerID varchar(50), BoxSize varchar(50), BoxWeight varchar(50))
-  EXEC(@Sql)
-  IF (SELECT COUNT(DISTINCT VendCustID) FROM #MaterialTable) > 1
-  BEGIN
-    SELECT N'按往来单位复核,一箱只能装一个往来单位的货品!' ErrorMsg
-    SET @RetVal = -1
-    RETURN
-  END
-  EXEC spWMS_PackSowingBox @RetVal = @RetVal OUTPUT, @CompanyID = @CompanyID, @StockID = @StockID, @PersonnelID = @PersonnelID,
-    @Operator = @Operator, @BoxCode = @BoxCode
+  EXEC spWMS_PackSowingBox @RetVal = @RetVal OUTPUT, @Sql = @Sql, @CompanyID = @CompanyID, @StockID = @StockID, @PersonnelID = @PersonnelID,
+    @Operator = @Operator, @BoxCode = @BoxCode, @ByCust = 1, @MixMsg = N'按往来单位复核,一箱只能装一个往来单位的货品!'
 END
 GO
 -- ==== 出库交接 ====
@@ -570,10 +515,8 @@ BEGIN
     RETURN
   END
 
-  UPDATE i SET i.StorerQty = i.StorerQty - o.Qty
-  FROM   Wms_Inv_MaterialStorer i
-         INNER JOIN #OutQty o ON i.StorerID = o.StorerID AND i.MaterialID = o.MaterialID AND i.SizeID = o.SizeID
-  WHERE  i.CompanyID = @CompanyID AND i.StockID = @StockID
+  SELECT StorerID, MaterialID, SizeID, 0 - Qty Qty INTO #Move FROM #OutQty
+  EXEC spWMS_MoveStorerQty @CompanyID = @CompanyID, @StockID = @StockID
   SELECT '1' ErrorCode
 END
 GO
