@@ -1,5 +1,5 @@
 -- 示例场景: 入库来源单 IN001; 已拣波次 W1(来源单 SO1、SO2 在播种位 B01, 往来单位 K1, 货在 OC 待播种)
-INSERT INTO Wms_InBillMaster(CompanyID, BillNo, BillTypeID, StockID, VendCustID, ProjectType) VALUES ('C01', 'IN001', 'IN', 'S01', 'V01', '0')
+INSERT INTO Wms_InBillMaster(CompanyID, BillNo, BillTypeID, StockID, VendCustID) VALUES ('C01', 'IN001', 'IN', 'S01', 'V01')
 INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', 'IN001', 1, 'M1', 'Z1', 3)
 INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', 'IN001', 2, 'M2', 'Z1', 2)
 INSERT INTO Wms_PickTaskMaster(CompanyID, BillNo, StockID, ProjectType, PickType, SowingType, CheckType, Operator, ModifyDTM) VALUES ('C01', 'W1', 'S01', '2', '1', '1', '0', 'U01', GETDATE())

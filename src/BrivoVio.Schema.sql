@@ -14,7 +14,7 @@ CREATE TABLE SD_Mat_MaterialSize(MaterialID varchar(50) NOT NULL, SizeID varchar
 
 -- 入库来源单
 CREATE TABLE Wms_InBillMaster(CompanyID varchar(50) NOT NULL, BillNo varchar(50) NOT NULL, BillTypeID varchar(50) NOT NULL, StockID varchar(50),
-  VendCustID varchar(50), ProjectType varchar(10) DEFAULT '0', PRIMARY KEY (CompanyID, BillNo))
+  VendCustID varchar(50), PRIMARY KEY (CompanyID, BillNo))
 CREATE TABLE Wms_InBillDetail(CompanyID varchar(50) NOT NULL, BillNo varchar(50) NOT NULL, Sequence int NOT NULL, MaterialID varchar(50), SizeID varchar(50),
   Qty decimal(18,2), PRIMARY KEY (CompanyID, BillNo, Sequence))
 
@@ -98,7 +98,7 @@ BEGIN
 END
 GO
 -- ==== 收货 ====
--- 按来源单产生收货波次: 波次主表(项目类型取自来源单)、收货明细(按 SKU 汇总)、收货任务; 返回 WaveBillNo 或错误信息
+-- 按来源单产生收货波次: 波次主表(收货波次, 项目类型 0)、收货明细(按 SKU 汇总)、收货任务; 返回 WaveBillNo 或错误信息
 CREATE PROCEDURE spWMS_CreateWaveBillIn
   @CompanyID varchar(50), @SourceBillNo varchar(50), @UserID varchar(50), @PersonnelID varchar(50), @InRule varchar(10)
 AS
@@ -112,7 +112,7 @@ BEGIN
     RETURN
   END
   INSERT INTO Wms_PickTaskMaster(CompanyID, BillNo, StockID, ProjectType, PickType, SowingType, CheckType, InRule, Operator)
-  SELECT CompanyID, @WaveBillNo, StockID, ISNULL(ProjectType, '0'), '0', '0', '0', @InRule, @UserID
+  SELECT CompanyID, @WaveBillNo, StockID, '0', '0', '0', '0', @InRule, @UserID
   FROM   Wms_InBillMaster WHERE CompanyID = @CompanyID AND BillNo = @SourceBillNo
   INSERT INTO Wms_PickTaskReceiptDetail(CompanyID, BillNo, Sequence, SourceBillNo, SourceBillTypeID, MaterialID, SizeID, Qty, ReceiptQty, ReceiptStatus)
   SELECT d.CompanyID, @WaveBillNo, ROW_NUMBER() OVER (ORDER BY MIN(d.Sequence)), d.BillNo, m.BillTypeID, d.MaterialID, d.SizeID, SUM(d.Qty), 0, '0'

@@ -8,13 +8,13 @@ namespace BrivoVio.Tests
     public class ReceivingTests
     {
         // 来源单: M1/Z1 3 件, M2/Z1 2 件
-        static void Bill(string billNo, string projectType)
+        static void Bill(string billNo)
         {
             TestDb.Create();
             TestDb.Exec(string.Format(@"
-INSERT INTO Wms_InBillMaster(CompanyID, BillNo, BillTypeID, StockID, VendCustID, ProjectType) VALUES ('C01', '{0}', 'IN', 'S01', 'V01', '{1}')
+INSERT INTO Wms_InBillMaster(CompanyID, BillNo, BillTypeID, StockID, VendCustID) VALUES ('C01', '{0}', 'IN', 'S01', 'V01')
 INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', '{0}', 1, 'M1', 'Z1', 3)
-INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', '{0}', 2, 'M2', 'Z1', 2)", billNo, projectType));
+INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty) VALUES ('C01', '{0}', 2, 'M2', 'Z1', 2)", billNo));
         }
 
         static BaseModel Receive(string billNo, string box, string inRule, params (string Barcode, int Qty)[] lines)
@@ -35,7 +35,7 @@ INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qt
         [Fact]
         public void FirstBoxMakesTheWaveAndIsBookedOnce()
         {
-            Bill("IB01", "0");
+            Bill("IB01");
             var md = Receive("IB01", "T001", "", ("690001", 2), ("690003", 2));
             Assert.True(md.IsOK, md.Msg);
             Assert.Equal("0", TestDb.Value("SELECT ProjectType FROM Wms_PickTaskMaster WHERE StockID = 'S01'"));
@@ -57,7 +57,7 @@ INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qt
         [InlineData("690001", 0, "收货数量必须大于0!")]
         public void BadLineRefusesTheWholeBox(string barcode, int qty, string msg)
         {
-            Bill("IB01", "0");
+            Bill("IB01");
             var md = Receive("IB01", "T001", "", ("690003", 1), (barcode, qty));
             Assert.False(md.IsOK);
             Assert.Equal(msg, md.Msg);
@@ -68,7 +68,7 @@ INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qt
         [Fact]
         public void BillWithoutLinesMakesNoWave()
         {
-            Bill("IB01", "0");
+            Bill("IB01");
             TestDb.Exec("DELETE FROM Wms_InBillDetail");
             var md = Receive("IB01", "T001", "", ("690003", 1));
             Assert.False(md.IsOK);
@@ -79,7 +79,7 @@ INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qt
         [Fact]
         public void SecondBoxJoinsTheWaveAndFullReceiptClosesTheTask()
         {
-            Bill("IB01", "0");
+            Bill("IB01");
             // InRule 1: 按波次收货 (spWMS_UpdateReceiptDetail)
             Assert.True(Receive("IB01", "T001", "1", ("690001", 2), ("690003", 2)).IsOK);
             Assert.Equal("1", TestDb.Value("SELECT TaskStatus FROM Wms_PickTaskPerson WHERE TaskType = '0'"));
@@ -98,21 +98,26 @@ INSERT INTO Wms_InBillDetail(CompanyID, BillNo, Sequence, MaterialID, SizeID, Qt
         }
 
         [Fact]
-        public void ProjectType1WaveReceivesIntoQCUnderTheWaveBox()
+        public void ProjectType1WaveMadeBeforehandReceivesEveryBoxIntoQCUnderTheWaveBox()
         {
-            Bill("IB02", "1");
-            TestDb.Exec("INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-T003', 'T003', '4', '', 1)");
+            Bill("IB02");
+            // 收货后播种的波次 PW1 事先做好(收货明细与收货任务)
+            TestDb.Exec(@"
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-T003', 'T003', '4', '', 1)
+INSERT INTO Wms_PickTaskMaster(CompanyID, BillNo, StockID, ProjectType, PickType, SowingType, CheckType, InRule, Operator) VALUES ('C01', 'PW1', 'S01', '1', '0', '0', '0', '5', 'U01')
+INSERT INTO Wms_PickTaskReceiptDetail(CompanyID, BillNo, Sequence, SourceBillNo, SourceBillTypeID, MaterialID, SizeID, Qty)
+VALUES ('C01', 'PW1', 1, 'IB02', 'IN', 'M1', 'Z1', 3), ('C01', 'PW1', 2, 'IB02', 'IN', 'M2', 'Z1', 2)
+INSERT INTO Wms_PickTaskPerson(CompanyID, BillNo, Sequence, TaskType, SourceBillNo, SourceBillTypeID, PersonnelID, TaskStatus) VALUES ('C01', 'PW1', 1, '0', 'IB02', 'IN', 'P01', '1')");
             Assert.True(Receive("IB02", "T001", "", ("690003", 1)).IsOK);
-            string wave = TestDb.Value("SELECT BillNo FROM Wms_PickTaskMaster WHERE ProjectType = '1'");
-
             Assert.True(Receive("IB02", "T002", "", ("690001", 2), ("690003", 1)).IsOK);
             var md = Receive("IB02", "T003", "", ("690001", 1));
             Assert.True(md.IsOK, md.Msg);
+            Assert.Equal(1, N("SELECT COUNT(1) FROM Wms_PickTaskMaster"));
             Assert.Equal(3, Received("M1"));
-            Assert.Equal(4, Stock("ST-QC"));
-            Assert.Equal(0, Stock("ST-T002"));
+            Assert.Equal(5, Stock("ST-QC"));
+            Assert.Equal(0, Stock("ST-T001") + Stock("ST-T002") + Stock("ST-T003"));
             // FinishSowing 按箱号 = 波次号找这个箱子
-            string boxLines = string.Format(" FROM Wms_MaterialBoxMaster a INNER JOIN Wms_MaterialBoxDetail b ON a.CompanyID = b.CompanyID AND a.BoxID = b.BoxID WHERE a.BoxCode = '{0}' AND b.WaveBillNo = '{0}'", wave);
+            string boxLines = " FROM Wms_MaterialBoxMaster a INNER JOIN Wms_MaterialBoxDetail b ON a.CompanyID = b.CompanyID AND a.BoxID = b.BoxID WHERE a.BoxCode = 'PW1' AND b.WaveBillNo = 'PW1'";
             Assert.Equal(2, N("SELECT COUNT(1)" + boxLines));
             Assert.Equal(3, N("SELECT SUM(b.Qty)" + boxLines + " AND b.MaterialID = 'M1'"));
 
