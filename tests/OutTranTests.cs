@@ -92,20 +92,31 @@ INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, Siz
             Assert.Equal("箱号[T009]不存在!", unknown.Msg);
         }
 
-        [Fact]
-        public void OutTran_Submit4BoxOutTran_BillsEachSourceBillInTheBackground()
+        // 等后台线程回写出库单号
+        private static void WaitForOutBills()
         {
-            PackedBoxes();
-            string[] master = { "C01", "S01", "U01", "P01", "", "", "", "", "" };
-            var m = Zenvivel_WMS_OutTran.OutTran_Submit4BoxOutTran(master, new List<string[]> { new[] { "W1-T001" }, new[] { "W1-T002" } });
-            Assert.True(m.IsOK, m.Msg);
-            Assert.StartsWith("OB", m.Msg);
             for (int i = 0; i < 100 && TestDb.Value("SELECT COUNT(*) FROM Wms_MaterialOutTranBoxDetail WHERE ISNULL(OutBillNo, '') = ''") != "0"; i++)
             {
                 Thread.Sleep(100);
             }
             Thread.Sleep(300);
-            Assert.Equal("0", TestDb.Value("SELECT COUNT(*) FROM Wms_Inv_MaterialStorer WHERE StorerQty <> 0"));
+        }
+
+        [Fact]
+        public void OutTran_Submit4BoxOutTran_BillsEachSourceBillInTheBackground()
+        {
+            PackedBoxes();
+            // 来源单 SO1 的第二箱 W1-T003, 在第二次交接中出库
+            TestDb.Exec(@"
+INSERT INTO Wms_Bas_Storer(CompanyID, StockID, StorerID, StorerCode, ExtentCode, ParentStorerID, AllowUsed) VALUES ('C01', 'S01', 'ST-T003', 'T003', '4', '', 1)
+INSERT INTO Wms_MaterialBoxMaster(CompanyID, BoxID, BoxCode, StockID) VALUES ('C01', 'W1-T003', 'T003', 'S01')
+INSERT INTO Wms_MaterialBoxDetail(CompanyID, BoxID, Sequence, BoxType, WaveBillNo, SourceBillNo, SourceBillTypeID, MaterialID, SizeID, BarCode, Qty) VALUES ('C01', 'W1-T003', 1, '3', 'W1', 'SO1', 'XS', 'M2', 'Z1', '690003', 1)
+INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty) VALUES ('C01', 'S01', 'ST-T003', 'M2', 'Z1', 1)");
+            string[] master = { "C01", "S01", "U01", "P01", "", "", "", "", "" };
+            var m = Zenvivel_WMS_OutTran.OutTran_Submit4BoxOutTran(master, new List<string[]> { new[] { "W1-T001" }, new[] { "W1-T002" } });
+            Assert.True(m.IsOK, m.Msg);
+            Assert.StartsWith("OB", m.Msg);
+            WaitForOutBills();
             Assert.Equal(TestDb.Value("SELECT BillNo FROM Wms_InvOutBillMaster WHERE SourceBillNo = 'SO2' AND SourceBillTypeID = 'DB'"),
                 TestDb.Value("SELECT OutBillNo FROM Wms_MaterialOutTranBoxDetail WHERE BoxCode = 'T002'"));
             Assert.Equal("2", TestDb.Value("SELECT COUNT(DISTINCT OutBillNo) FROM Wms_MaterialOutTranBoxDetail"));
@@ -117,6 +128,23 @@ INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, Siz
                 Assert.Equal("已出库", dr["OutStatusName"]);
                 Assert.Equal("张三", dr["PersonnelName"]);
             }
+
+            // 同一来源单的第二次交接产生第二张出库单, 只含这次的箱
+            Assert.True(Zenvivel_WMS_OutTran.OutTran_Submit4BoxOutTran(master, new List<string[]> { new[] { "W1-T003" } }).IsOK);
+            WaitForOutBills();
+            Assert.Equal("0", TestDb.Value("SELECT COUNT(*) FROM Wms_Inv_MaterialStorer WHERE StorerQty <> 0"));
+            Assert.Equal("2", TestDb.Value("SELECT COUNT(*) FROM Wms_InvOutBillMaster WHERE SourceBillNo = 'SO1'"));
+            string lines = " FROM Wms_InvOutBillDetail d INNER JOIN Wms_MaterialOutTranBoxDetail b ON d.BillNo = b.OutBillNo WHERE b.BoxCode = ";
+            Assert.Equal(2m, Qty("SELECT SUM(d.Qty)" + lines + "'T001' AND d.MaterialID = 'M1'"));
+            Assert.Equal(1m, Qty("SELECT SUM(d.Qty)" + lines + "'T003'"));
+            Assert.Empty(Zenvivel_WMS_OutTran.OutBoxConfrim_Result_Get(new[] { "S01", "" }).Select("OutStatus <> 2"));
+            var redo = Zenvivel_WMS_OutTran.OutBoxConfrim_Result_FinishFailed(Stock);
+            Assert.True(redo.IsOK && !redo.IsAsk, redo.Msg);
+
+            // 已出库的箱再产生出库单被拒绝
+            TestDb.Exec("UPDATE Wms_MaterialOutTranBoxDetail SET OutBillNo = NULL, NewSourceBillNo = NULL WHERE BoxCode = 'T003'");
+            Assert.True(Zenvivel_WMS_OutTran.OutBoxConfrim_Result_FinishFailed(Stock).IsAsk);
+            Assert.Equal("2", TestDb.Value("SELECT COUNT(*) FROM Wms_InvOutBillMaster WHERE SourceBillNo = 'SO1'"));
 
             var again = Zenvivel_WMS_OutTran.OutTran_Submit4BoxOutTran(master, new List<string[]> { new[] { "W1-T001" } });
             Assert.False(again.IsOK);

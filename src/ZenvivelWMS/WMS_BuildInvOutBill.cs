@@ -8,7 +8,7 @@ using DBACCESS;
 namespace ZenvivelWMS
 {
     /// <summary>
-    /// 出库单: 每个来源单一张, 登记出库箱, 拣货明细出库状态置 2
+    /// 出库单: 每个来源单每次一张, 登记出库箱(一个箱对一个来源单只出库一次), 拣货明细出库状态置 2
     /// </summary>
     public static class WMS_BuildInvOutBill
     {
@@ -44,17 +44,11 @@ namespace ZenvivelWMS
                 IDbTransaction tran = DataAccess.OpenTrans(conn);
                 try
                 {
-                    int num = DataAccess.TranExecuteNonQuery(tran, @"
+                    DataAccess.TranExecuteNonQuery(tran, @"
 INSERT INTO Wms_InvOutBillMaster(CompanyID, BillNo, BillDate, WaveBillNo, SourceBillNo, SourceBillTypeID, Operator, ModifyDTM)
-  SELECT @CompanyID, @BillNo, @Now, @WaveBillNo, @SourceBillNo, @SourceBillTypeID, @Operator, @Now
-  WHERE NOT EXISTS (SELECT 1 FROM Wms_InvOutBillMaster WHERE CompanyID = @CompanyID AND SourceBillNo = @SourceBillNo AND SourceBillTypeID = @SourceBillTypeID)",
+  VALUES (@CompanyID, @BillNo, @Now, @WaveBillNo, @SourceBillNo, @SourceBillTypeID, @Operator, @Now)",
                         Params(CompanyID, OutBillNo, "@Now", now, "@WaveBillNo", WaveBillNo, "@SourceBillNo", SourceBillNo,
                                "@SourceBillTypeID", SourceBillTypeID, "@Operator", Operator));
-                    if (num == 0)
-                    {
-                        tran.Rollback();
-                        return ZenvivelBase.ErrorMsg("来源单[" + SourceBillNo + "]已经产生出库单,不能重复出库!");
-                    }
                     int Sequence = 1;
                     foreach (DataRow dr in lines)
                     {
@@ -65,9 +59,16 @@ INSERT INTO Wms_InvOutBillMaster(CompanyID, BillNo, BillDate, WaveBillNo, Source
                     }
                     foreach (string BoxCode in new HashSet<string>(boxCodes))
                     {
-                        DataAccess.TranExecuteNonQuery(tran,
-                            "INSERT INTO Wms_OutBoxMaster(CompanyID, OutBillNo, SourceBillNo, SourceBillType, BoxCode) VALUES (@CompanyID, @BillNo, @SourceBillNo, @SourceBillType, @BoxCode)",
+                        int num = DataAccess.TranExecuteNonQuery(tran, @"
+INSERT INTO Wms_OutBoxMaster(CompanyID, OutBillNo, SourceBillNo, SourceBillType, BoxCode)
+  SELECT @CompanyID, @BillNo, @SourceBillNo, @SourceBillType, @BoxCode
+  WHERE NOT EXISTS (SELECT 1 FROM Wms_OutBoxMaster WHERE CompanyID = @CompanyID AND SourceBillNo = @SourceBillNo AND SourceBillType = @SourceBillType AND BoxCode = @BoxCode)",
                             Params(CompanyID, OutBillNo, "@SourceBillNo", SourceBillNo, "@SourceBillType", SourceBillTypeID, "@BoxCode", BoxCode));
+                        if (num == 0)
+                        {
+                            tran.Rollback();
+                            return ZenvivelBase.ErrorMsg("来源单[" + SourceBillNo + "]的箱号[" + BoxCode + "]已经产生出库单,不能重复出库!");
+                        }
                     }
                     DataAccess.TranExecuteNonQuery(tran, @"
 UPDATE Wms_PickTaskPickDetail SET OutStatus = '2' WHERE CompanyID = @CompanyID AND BillNo = @WaveBillNo AND SourceBillNo = @SourceBillNo AND SourceBillTypeID = @SourceBillTypeID
