@@ -178,12 +178,12 @@ namespace BrivoVio
                     sqlT.Commit();
                     m.IsOK = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     m.IsOK = false;
                     sqlT.Rollback();
                     num = 0;
-                    throw ex;
+                    throw;
                 }
                 finally
                 {
@@ -310,10 +310,12 @@ AND    a.SourceBillTypeID = @SourceBillTypeID;
                         {
                             BrivoVio.WmsService.ZenvivelI_BillClient gf = new WmsService.ZenvivelI_BillClient();
                             byte[] byresult = gf.ExecEspecialOperate3(ZenvivelBase.GetDBID(), "CN", "ZenvivelWMS", "Wms_ScanPublic", "WMS_MaterialOutConfirmWCF", ds.Copy());
+                            gf.Close();
                             dtResult = Util.ByteToDataSet(byresult);
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
 
                     }
@@ -363,7 +365,14 @@ AND    a.SourceBillTypeID = @SourceBillTypeID;
 
             public void ExecWMS_AutoOutConfirm_Lun()
             {
-                Zenvivel_WMS_OutTran.ExecWMS_AutoOutConfirm(ZenvivelBase.ConnString, arParameter);
+                try
+                {
+                    Zenvivel_WMS_OutTran.ExecWMS_AutoOutConfirm(ZenvivelBase.ConnString, arParameter);
+                }
+                catch (Exception ex)
+                {
+                    LogManager.GetLogger("error").Info("自动出库确认---后台处理出错---" + CompanyID + ":" + ex.Message);
+                }
 
             }
 
@@ -700,9 +709,16 @@ FROM   OutBoxInfo a
 
             public void OutBoxConfrim_Confirm_Second_Third()
             {
-                DataSet dsParam4Split = GetParam4Split(CompanyID, StockID, Operator, PersonnelID, BoxOutBillNo);
-                OutBoxConfrim_Confirm_Second_Third_Do(dsParam4Split, this.CompanyID, BoxOutBillNo);
-                OutBoxConfrim_FinishFailed(CompanyID, StockID);
+                try
+                {
+                    DataSet dsParam4Split = GetParam4Split(CompanyID, StockID, Operator, PersonnelID, BoxOutBillNo);
+                    OutBoxConfrim_Confirm_Second_Third_Do(dsParam4Split, this.CompanyID, BoxOutBillNo);
+                    OutBoxConfrim_FinishFailed(CompanyID, StockID);
+                }
+                catch (Exception ex)
+                {
+                    LogManager.GetLogger("error").Info("出库交接2---后台处理出错---" + BoxOutBillNo + ":" + ex.Message);
+                }
             }
 
             private static DataSet GetParam4Split(string CompanyID, string StockID, string Operator, string PersonnelID, string BoxOutBIllNo)
@@ -762,6 +778,7 @@ FROM   BoxInfo a
                         LogManager.GetLogger("error").Info("出库交接2---开始异步调用---,DBID:" + DBID + " ;" + LoggerFlag);
                         BrivoVio.WmsService.ZenvivelI_BillClient i_BillClient = new WmsService.ZenvivelI_BillClient();
                         byte[] byParam = i_BillClient.ExecEspecialOperate3(DBID, "CN", "ZenvivelWMS", "Wms_ScanPublic", "OutBoxConfrim_Confirm_Second", dsParam4Split);
+                        i_BillClient.Close();
                         dsResultSecond = Util.ByteToDataSet(byParam);
                     }
                     catch (Exception ex)

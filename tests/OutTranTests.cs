@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -149,6 +150,10 @@ INSERT INTO Wms_Inv_MaterialStorer(CompanyID, StockID, StorerID, MaterialID, Siz
             var again = Zenvivel_WMS_OutTran.OutTran_Submit4BoxOutTran(master, new List<string[]> { new[] { "W1-T001" } });
             Assert.False(again.IsOK);
             Assert.Contains("'T001'", again.Msg);
+
+            // 后台线程遇到数据库错误只记日志, 不抛出(否则整个进程退出); 没回写的箱留给 FinishFailed
+            ZenvivelBase.ConnString = NotADatabase();
+            Assert.Null(Record.Exception(() => new Zenvivel_WMS_OutTran.OutBoxConfrimInThread("C01", "S01", "U01", "P01", m.Msg).OutBoxConfrim_Confirm_Second_Third()));
         }
 
         [Fact]
@@ -182,6 +187,17 @@ INSERT INTO Wms_MaterialOutTranMaster(CompanyID, LogID, StockID, WaveBillNo, Sou
             Assert.Equal("2", TestDb.Value("SELECT COUNT(*) FROM Wms_InvOutBillMaster WHERE WaveBillNo = 'W1'"));
             Assert.Equal(5m, Qty("SELECT SUM(Qty) FROM Wms_InvOutBillDetail"));
             Assert.Equal("0", TestDb.Value("SELECT COUNT(*) FROM Wms_PickTaskPickDetail WHERE OutStatus <> '2'"));
+
+            // 后台轮询遇到数据库错误不抛出
+            ZenvivelBase.ConnString = NotADatabase();
+            Assert.Null(Record.Exception(() => new Zenvivel_WMS_OutTran.ExecWMS_AutoOutConfirm_thread("C01", Stock).ExecWMS_AutoOutConfirm_Lun()));
+        }
+
+        private static string NotADatabase()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "not a database");
+            return "Data Source=" + file;
         }
     }
 }

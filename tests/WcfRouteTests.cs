@@ -70,6 +70,25 @@ namespace BrivoVio.Tests
             Assert.Equal("0", TestDb.Value(NotBilled));
         }
 
+        [Fact]
+        public void J13_ServiceStopped_LeavesTheSourceBillForTheNextRun()
+        {
+            NewDb();
+            TestDb.Exec(@"
+UPDATE Wms_PickTaskPickDetail SET OutStatus = '1'
+INSERT INTO Wms_PickTaskMaster(CompanyID, BillNo, StockID, ProjectType, ModifyDTM) VALUES ('C01', 'W1', 'S01', '2', '" + DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss") + @"')
+INSERT INTO Wms_MaterialOutTranMaster(CompanyID, LogID, StockID, WaveBillNo, SourceBillNo, SourceBillTypeID, PersonnelID) VALUES ('C01', '1', 'S01', 'W1', 'SO1', 'XS', 'P01')");
+            SetRoute();
+            Zenvivel_WMS_OutTran.ExecWMS_AutoOutConfirm(ZenvivelBase.ConnString, new[] { "C01", "S01" });
+            Assert.Equal("0", TestDb.Value("SELECT COUNT(*) FROM Wms_PickTaskPickDetail WHERE OutStatus <> '1'"));
+            Assert.Equal("1", TestDb.Value("SELECT COUNT(*) FROM Wms_Log WHERE LogFlag = 'Auto'"));
+
+            StartService();
+            Zenvivel_WMS_OutTran.ExecWMS_AutoOutConfirm(ZenvivelBase.ConnString, new[] { "C01", "S01" });
+            Assert.Equal("SO1", TestDb.Value("SELECT SourceBillNo FROM Wms_InvOutBillMaster"));
+            Assert.Equal("2", TestDb.Value("SELECT OutStatus FROM Wms_PickTaskPickDetail WHERE SourceBillNo = 'SO1'"));
+        }
+
         private const string NotBilled = "SELECT COUNT(*) FROM Wms_MaterialOutTranBoxDetail WHERE ISNULL(OutBillNo, '') = ''";
 
         private void SetRoute()
