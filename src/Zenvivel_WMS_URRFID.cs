@@ -318,7 +318,7 @@ DataAccess.CreateInOutParam<int>("@RetVal",DbType.Int32,0,1)
 
                             tran.Commit();
 
-                            string sql11 = string.Format(SQLStr.sqlRecTaskFinishAuto, SF(CompanyID), SF(WaveBillNo), SF(tmpP));
+                            string sql11 = string.Format(SQLStr.sqlRecTaskFinishAuto, SF(CompanyID), SF(WaveBillNo), SF(PersonnelID));
                             DataAccess.ExecuteNonQuery(ConnString, sql11);
 
 
@@ -799,6 +799,8 @@ AND    SowingStorerID = {2}
 
             if (FromFormID.Equals("WMS_MaterialPick_Cust"))
             {
+                string StockID = GetFirst(DataAccess.ExecDataSetQuery(ConnString, "Select StockID From Wms_PickTaskMaster where CompanyID = @CompanyID and BillNo = @BillNo",
+                    new IDbDataParameter[] { GetDBParamString("@CompanyID", 50, boxDetail.CompanyID), GetDBParamString("@BillNo", 50, boxDetail.WaveBillNo) }));
                 IDbDataParameter[] prodsCheck = new IDbDataParameter[]{
                                                                  GetDBParamString("@CompanyID",50,boxDetail.CompanyID),
                                                                  GetDBParamString("@BillNo",50,boxDetail.WaveBillNo),
@@ -807,7 +809,7 @@ AND    SowingStorerID = {2}
                                                                  GetDBParamString("@SourceBillTypeID",50,SourceBillTypeID),
                                                                  GetDBParamString("@OperType",50,"6"),
                                                                  GetDBParamString("@TaskType",50,TaskType),
-                                                                 GetDBParamString("@StockID",50,UserID),
+                                                                 GetDBParamString("@StockID",50,StockID),
                                                                  GetDBParamString("@PersonnelID",50,PersonnelID),
                                                                  GetDBParamString("@Operator",50,Operator),
                                                                  GetDBParamString("@FormLang",50,"cn")
@@ -1181,9 +1183,12 @@ FROM   #BarcodeQty a
                         tran.Commit();
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         tran.Rollback();
+                        md.IsOK = false;
+                        md.Msg = ex.Message;
+                        return md;
                     }
 
                     finally

@@ -113,6 +113,12 @@ VALUES ('C01', 'S01', '{storer}', 'M1', 'Z1', 2), ('C01', 'S01', '{storer}', 'M2
             Assert.Equal(2, Stock("ST-B01", "M1"));
             Assert.True(Pack("X01", ("690001", 2)).IsOK);
             Assert.Equal(0, Stock("ST-OC", "M1"));
+
+            // 播种出错时不装箱, 即使货已在播种位上
+            TestDb.Exec("UPDATE Wms_PickTaskPickDetail SET SowingQty = PickQty WHERE Sequence = 2; UPDATE Wms_Inv_MaterialStorer SET StorerID = 'ST-B01' WHERE MaterialID = 'M2'");
+            TestDb.Exec("ALTER PROCEDURE spWMS_UpdateSowingInfo AS RETURN");
+            Assert.False(Pack("X02", ("690003", 1)).IsOK);
+            Assert.Equal(1, Stock("ST-B01", "M2"));
         }
 
         [Fact]
